@@ -134,10 +134,10 @@ namespace LuoXiaoheiCodexPet {
         private void ApplyClickThrough() { if (hwnd == IntPtr.Zero) return; int value = GetWindowLong(hwnd, GWL_EXSTYLE); SetWindowLong(hwnd, GWL_EXSTYLE, clickThrough ? value | WS_EX_TRANSPARENT : value & ~WS_EX_TRANSPARENT); }
         internal void SetAnimation(string value) { speed = value; UpdateMotionLabel(); if (value != "off") ChooseRoamTarget(true); else ShowFrame(idleFrames, 0); }
         internal void UpdateState(string value, string message) {
-            state = value;
+            state = value; ChooseRoamTarget(false);
             speech.Text = value == "thinking" ? "小黑围着无限绕圈圈：路这样走对吗？" : value == "running" ? "小黑叼着进度条飞奔：我来啦！" : value == "completed" ? "小黑原地蹦两下：好耶，收好啦！" : value == "error" ? "小黑贴着你趴好：别急，慢慢来。" : value == "composing" ? "小黑贴在输入框边：我听着呢。" : message;
             status.Text = "● " + MainWindow.StateLabel(value); status.Foreground = value == "error" ? MainWindow.Brush("#F18484") : value == "thinking" ? MainWindow.Brush("#F1C46F") : value == "completed" ? MainWindow.Brush("#F5DC79") : MainWindow.Brush("#B4CBC7");
-            restFrames = value == "running" ? 4 : value == "thinking" ? 24 : 50; ChooseRoamTarget(false);
+            restFrames = value == "running" ? 4 : value == "thinking" ? 24 : 50;
         }
         private void ChooseRoamTarget(bool quickStart) {
             const double edge = 18;
