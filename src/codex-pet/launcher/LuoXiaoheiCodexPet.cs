@@ -49,7 +49,7 @@ namespace LuoXiaoheiCodexPet {
         }
         private static bool Valid(string value) { return value == "idle" || value == "thinking" || value == "running" || value == "completed" || value == "error"; }
         private static void Respond(HttpListenerContext context, int code, string body) {
-            byte[] data = System.Text.Encoding.UTF8.GetBytes(body); context.Response.StatusCode = code; context.Response.ContentType = "application/json; charset=utf-8"; context.Response.ContentLength64 = data.Length; context.Response.OutputStream.Write(data, 0, data.Length); context.Response.Close();
+            byte[] data = Encoding.UTF8.GetBytes(body); context.Response.StatusCode = code; context.Response.ContentType = "application/json; charset=utf-8"; context.Response.ContentLength64 = data.Length; context.Response.OutputStream.Write(data, 0, data.Length); context.Response.Close();
         }
         public void Dispose() { disposed = true; if (listener != null) { try { listener.Stop(); listener.Close(); } catch { } } }
     }
