@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
@@ -121,7 +122,7 @@ namespace LuoXiaoheiCodexPet {
             for (int index = 1; index <= count; index++) {
                 string framePath = System.IO.Path.Combine(folder, string.Format(filePattern, index));
                 if (!File.Exists(framePath)) continue;
-                var image = new System.Windows.Media.Imaging.BitmapImage(); image.BeginInit(); image.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.UriSource=new Uri(framePath); image.EndInit(); image.Freeze(); target.Add(image);
+                var image = new BitmapImage(); image.BeginInit(); image.CacheOption=BitmapCacheOption.OnLoad; image.UriSource=new Uri(framePath); image.EndInit(); image.Freeze(); target.Add(image);
             }
         }
         private void CatMouseDown(object sender, MouseButtonEventArgs e) {
